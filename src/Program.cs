@@ -61,8 +61,7 @@ namespace XrmTools
         }
 
         /// <summary>
-        /// Records the first matching record and stops, so a type with several referencing records
-        /// reports only one of them.
+        /// Records every matching record of the collection and returns whether any matched.
         /// </summary>
         public static bool CheckReference(Guid referenceId, EntityCollection collection)
         {
@@ -74,7 +73,6 @@ namespace XrmTools
                 {
                     references[entity.Id] = entity.LogicalName;
                     result = true;
-                    return true;
                 }
             }
             return result;
