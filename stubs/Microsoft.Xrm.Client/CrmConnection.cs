@@ -16,12 +16,10 @@ namespace Microsoft.Xrm.Client
         {
             if (ConfigurationManager.ConnectionStrings[connectionStringName] == null)
                 throw new ConfigurationErrorsException("The connection string '" + connectionStringName + "' was not found.");
-
-            ClientCredentials = new ClientCredentials();
         }
 
         public Uri ServiceUri { get; set; }
 
-        public ClientCredentials ClientCredentials { get; set; }
+        public ClientCredentials ClientCredentials { get; } = new ClientCredentials();
     }
 }
