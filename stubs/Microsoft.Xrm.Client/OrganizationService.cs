@@ -56,14 +56,22 @@ namespace Microsoft.Xrm.Client.Services
         }
 
         /// <summary>
-        /// Answers a QueryExpression by its entity name and column set.
+        /// The most records a page holds: 5000, as on a server; a test may set fewer.
+        /// </summary>
+        public static int PageSize { get; set; } = 5000;
+
+        /// <summary>
+        /// Answers a QueryExpression by its entity name, column set and page number (the first page
+        /// when none is set).
         /// </summary>
         public EntityCollection RetrieveMultiple(QueryBase query)
         {
             QueryExpression expression = (QueryExpression)query;
-            EntityCollection collection = new EntityCollection { EntityName = expression.EntityName };
+            XElement[] records = EntityType(expression.EntityName).Elements("record").ToArray();
+            int skipped = (Math.Max(expression.PageInfo.PageNumber, 1) - 1) * PageSize;
+            EntityCollection collection = new EntityCollection { EntityName = expression.EntityName, MoreRecords = records.Length > skipped + PageSize };
 
-            foreach (XElement record in EntityType(expression.EntityName).Elements("record"))
+            foreach (XElement record in records.Skip(skipped).Take(PageSize))
                 collection.Entities.Add(Read(expression.EntityName, record, expression.ColumnSet));
 
             return collection;
