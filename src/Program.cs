@@ -134,11 +134,11 @@ namespace XrmTools
 
             string entityId = Console.ReadLine();
 
-            // Empty input skips the check; a non-GUID id makes the Guid constructor throw, which
-            // is not caught here.
-            if (!string.IsNullOrEmpty(entityName) && !string.IsNullOrEmpty(entityId))
+            // Empty input or a non-GUID id skips the check.
+            Guid guid;
+            if (!string.IsNullOrEmpty(entityName) && !string.IsNullOrEmpty(entityId) && Guid.TryParse(entityId, out guid))
             {
-                CheckReference(entityName, new Guid(entityId));
+                CheckReference(entityName, guid);
             }
 
             Console.WriteLine(Environment.NewLine + "Process complete...");

@@ -38,10 +38,12 @@ namespace XrmTools.Tests
         {
             string skipped = Run("\n\n");
             string unknown = Run("account\n" + Guid.NewGuid() + "\n\n");
+            string invalid = Run("account\nnot-a-guid\n\n");
 
             Assert.Contains("Process complete...", skipped);
             Assert.DoesNotContain("Check complete...", skipped);
             Assert.Contains("Entity not found!\n\nProcess complete...", unknown);
+            Assert.DoesNotContain("Check complete...", invalid);
         }
 
         [Fact]
