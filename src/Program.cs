@@ -80,7 +80,7 @@ namespace XrmTools
 
         /// <summary>
         /// Reads the target with all readable, creatable, updatable columns, then scans each listed
-        /// type in full and prints OK or *KO* per type.
+        /// type in full and prints OK or *KO* per type, or why the type could not be read.
         /// </summary>
         public static void CheckReference(string logicalName, Guid guid)
         {
@@ -92,9 +92,17 @@ namespace XrmTools
                 foreach (string name in entitiesName)
                 {
                     Console.Write(name + " ");
-                    EntityCollection collection = EntityUtility.ReadEntities(name);
+                    // A type that cannot be read prints why, and the scan goes on.
+                    try
+                    {
+                        EntityCollection collection = EntityUtility.ReadEntities(name);
 
-                    Console.WriteLine(CheckReference(entity.Id, collection) ? "*KO*" : "OK");
+                        Console.WriteLine(CheckReference(entity.Id, collection) ? "*KO*" : "OK");
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine(ex.Message);
+                    }
                 }
             }
             catch

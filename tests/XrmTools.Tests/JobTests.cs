@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
+using Microsoft.Xrm.Client.Services;
 using Microsoft.Xrm.Sdk;
 using Xunit;
 
@@ -14,9 +16,16 @@ namespace XrmTools.Tests
         [Fact]
         public void ReferenceCheckListsEveryReferencingRecord()
         {
+            // A type whose metadata leaves a flag unset cannot be read; the scan goes on past it.
+            string file = Path.Combine(AppContext.BaseDirectory, "organization.xml");
+            XDocument organization = XDocument.Load(file);
+            organization.Root.Elements("entity").ElementAt(1).AddAfterSelf(new XElement("entity", new XAttribute("LogicalName", "task"), new XAttribute("IsValidForAdvancedFind", true), new XElement("attribute", new XAttribute("LogicalName", "subject"))));
+            organization.Save(file);
+
             string output = Run("account\n" + Contoso + "\nnnnn");
 
-            Assert.Contains("account *KO*\ncontact *KO*\nemail *KO*\n\nCheck complete...\n\nReferences:\n", output);
+            Assert.Contains("account *KO*\ncontact *KO*\ntask ", output);
+            Assert.Contains("\nemail *KO*\n\nCheck complete...\n\nReferences:\n", output);
             Assert.DoesNotContain("plugintype", output);
             Assert.Contains("\"account\" -> {" + Fabrikam + "}", output);
             Assert.Contains("\"contact\" -> {20000000-0000-0000-0000-000000000001}", output);
