@@ -145,16 +145,27 @@ namespace XrmTools
         }
 
         /// <summary>
-        /// A single RetrieveMultiple without paging, so only the first page the server returns is
-        /// seen.
+        /// Reads every page the server returns, each after the one before.
         /// </summary>
         public static EntityCollection ReadEntities(string entityName, params string[] attributes)
         {
             OrganizationService service = new OrganizationService(XrmUtils.GetCrmConnection());
             QueryExpression query = new QueryExpression(entityName);
             query.ColumnSet.AddColumns(attributes);
+            query.PageInfo.PageNumber = 1;
 
-            return service.RetrieveMultiple(query);
+            EntityCollection result = service.RetrieveMultiple(query);
+            EntityCollection page = result;
+
+            while (page.MoreRecords)
+            {
+                query.PageInfo.PageNumber++;
+                query.PageInfo.PagingCookie = page.PagingCookie;
+                page = service.RetrieveMultiple(query);
+                result.Entities.AddRange(page.Entities);
+            }
+
+            return result;
         }
 
         /// <summary>
@@ -175,10 +186,7 @@ namespace XrmTools
                     listAttributeNames.Add(attributeData.LogicalName);
             }
 
-            QueryExpression query = new QueryExpression(entityName);
-            query.ColumnSet.AddColumns(listAttributeNames.ToArray());
-
-            return service.RetrieveMultiple(query);
+            return EntityUtility.ReadEntities(entityName, listAttributeNames.ToArray());
         }
 
         /// <summary>

@@ -104,11 +104,14 @@ namespace XrmTools.Tests
         [Fact]
         public void ReadEntitiesReturnsTheNamedOrCreateAndUpdateColumns()
         {
+            // Three contacts take two pages.
+            OrganizationService.PageSize = 2;
             EntityCollection named = EntityUtility.ReadEntities("contact", "name");
             EntityCollection full = EntityUtility.ReadEntities("contact");
 
             Assert.Equal(3, named.Entities.Count);
             Assert.All(named.Entities, e => Assert.Equal(new[] { "name" }, e.Attributes.Keys));
+            Assert.Equal(3, full.Entities.Count);
             Assert.Equal(new[] { "name", "parentcustomerid" }, full.Entities[0].Attributes.Keys.OrderBy(k => k));
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using Microsoft.Xrm.Client.Services;
 using Xunit;
 
 // The tests share the stand-in's organization file, so they run one at a time.
@@ -19,6 +20,7 @@ namespace XrmTools.Tests
         protected SampleOrganization()
         {
             File.Copy(Path.Combine(AppContext.BaseDirectory, "sample.xml"), Path.Combine(AppContext.BaseDirectory, "organization.xml"), true);
+            OrganizationService.PageSize = 5000;
         }
 
         /// <summary>
