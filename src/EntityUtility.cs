@@ -174,7 +174,6 @@ namespace XrmTools
         /// </summary>
         public static EntityCollection ReadEntities(string entityName)
         {
-            OrganizationService service = new OrganizationService(XrmUtils.GetCrmConnection());
             EntityMetadata entityMetadata = EntityUtility.GetEntityMetadata(entityName);
             List<string> listAttributeNames = new List<string>();
             List<string> listAttributeNamesAll = new List<string>();
