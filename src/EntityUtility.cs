@@ -71,7 +71,7 @@ namespace XrmTools
                 RequestName = "RetrieveAllEntities"
             };
 
-            EntityMetadata[] entityMetadata = (EntityMetadata[])((DataCollection<string, object>)service.Execute(request).Results).Values.ElementAt(0);
+            EntityMetadata[] entityMetadata = (EntityMetadata[])service.Execute(request).Results.Values.ElementAt(0);
             List<string> listEntityNames = new List<string>();
 
             foreach (EntityMetadata entity in entityMetadata)
