@@ -91,15 +91,15 @@ namespace XrmTools
         public static Entity ReadEntity(string entityName, string name, params string[] attributes)
         {
             OrganizationService service = new OrganizationService(XrmUtils.GetCrmConnection());
-            EntityCollection entiyCollection = EntityUtility.ReadEntities(entityName, attributes);
+            EntityCollection entityCollection = EntityUtility.ReadEntities(entityName, attributes);
             Entity result = null;
 
-            for (int i = 0; i < entiyCollection.Entities.Count; i++)
+            for (int i = 0; i < entityCollection.Entities.Count; i++)
             {
                 try
                 {
-                    if (entiyCollection.Entities[i].Attributes["name"].Equals(name))
-                        result = entiyCollection.Entities[i];
+                    if (entityCollection.Entities[i].Attributes["name"].Equals(name))
+                        result = entityCollection.Entities[i];
                 }
                 catch (Exception ex)
                 {
@@ -125,15 +125,15 @@ namespace XrmTools
                     attributes.Add(attributeData.LogicalName);
             }
 
-            EntityCollection entiyCollection = EntityUtility.ReadEntities(entityName, attributes.ToArray());
+            EntityCollection entityCollection = EntityUtility.ReadEntities(entityName, attributes.ToArray());
             Entity result = null;
 
-            for (int i = 0; i < entiyCollection.Entities.Count; i++)
+            for (int i = 0; i < entityCollection.Entities.Count; i++)
             {
                 try
                 {
-                    if (entiyCollection.Entities[i].Attributes["name"].Equals(name))
-                        result = entiyCollection.Entities[i];
+                    if (entityCollection.Entities[i].Attributes["name"].Equals(name))
+                        result = entityCollection.Entities[i];
                 }
                 catch (Exception ex)
                 {
