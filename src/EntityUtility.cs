@@ -176,11 +176,9 @@ namespace XrmTools
         {
             EntityMetadata entityMetadata = EntityUtility.GetEntityMetadata(entityName);
             List<string> listAttributeNames = new List<string>();
-            List<string> listAttributeNamesAll = new List<string>();
 
             foreach (AttributeMetadata attributeData in entityMetadata.Attributes)
             {
-                listAttributeNamesAll.Add(attributeData.LogicalName);
                 if (attributeData.IsValidForRead.Value && attributeData.IsValidForUpdate.Value && attributeData.IsValidForCreate.Value)
                     listAttributeNames.Add(attributeData.LogicalName);
             }
